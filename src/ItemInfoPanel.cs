@@ -452,7 +452,8 @@ namespace DbEditor
             // Lines start 2 pixels down and each one adds LineHeight + LineSpacing = 20, so three
             // lines give ContentHeight 2 + 3 × 20 = 62. That value includes one trailing gap.
             int y = 2;
-            using (var lblFont = new Font("微软雅黑", 8.5f))
+            // The labels keep using this font after RenderLines returns, so it is not disposed here.
+            var lblFont = new Font("微软雅黑", 8.5f);
             {
                 foreach (var kv in lines)
                 {
