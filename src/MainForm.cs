@@ -433,7 +433,7 @@ namespace DbEditor
 
             _cboSearchMode = new ComboBox();
             _cboSearchMode.DropDownStyle = ComboBoxStyle.DropDownList;
-            // Index 0 maps to FilterOnly and any other index to JumpRow.
+            // Index 0 maps to ShowOnly and any other index to JumpTo.
             _cboSearchMode.Items.AddRange(new string[] { "仅显示", "跳转行" });
             _cboSearchMode.SelectedIndex = 0;
             _cboSearchMode.Location = new Point(130, 65);
@@ -1202,7 +1202,7 @@ namespace DbEditor
 
             string keyword = _txtSearch.Text.Trim();
             bool isNameSearch = _cboSearchType.SelectedIndex == 0;
-            SearchMode mode = _cboSearchMode.SelectedIndex == 0 ? SearchMode.FilterOnly : SearchMode.JumpRow;
+            SearchMode mode = _cboSearchMode.SelectedIndex == 0 ? SearchMode.ShowOnly : SearchMode.JumpTo;
 
             // 分类过滤统一走主界面：单选/多选都当作多选处理（无勾选 = 全部）
             HashSet<int> stdModes = new HashSet<int>();
