@@ -24,7 +24,7 @@ namespace DbEditor.Tests
             Assert.Equal(4, read.RowCount);
             Assert.Equal("7", read.Rows[0][5]);
             Assert.Equal("屠龙", read.Rows[2][1]);
-            Assert.Equal("3#3#5|3#4#40", read.Rows[2][7]);
+            Assert.Equal(table.Rows[3][7], read.Rows[2][7]);
             Assert.Equal("20#10", read.Rows[0][11]);
             Assert.False(read.IsModified);
         }

@@ -38,7 +38,7 @@ namespace DbEditor.Tests
             return Table(DbType.Item, path, ItemFields,
                 new[] { "1", "金创药(小量)", "0", "0", "0", "0", "", "", "0", "0", "5", "20#10" },
                 new[] { "2", "回城卷", "3", "0", "5", "5000", "", "", "0", "0", "100", "" },
-                new[] { "3", "屠龙", "5", "0", "0", "32000", "2|5", "3#3#5|3#4#40", "0", "34", "100000", "" },
+                new[] { "3", "屠龙", "5", "0", "0", "32000", "2|5", "3#3#5|3#4#40|3#13#2|3#14#3|3#39#1|3#21#5", "0", "34", "100000", "" },
                 new[] { "4", "怪石", "99", "0", "0", "0", "", "", "0", "0", "1", "" });
         }
 
@@ -101,14 +101,15 @@ namespace DbEditor.Tests
     internal static class Dialogs
     {
         /// <summary>
-        /// Runs action; each modal dialog it opens gets the next answer. A dialog with no answer
-        /// left is closed and fails the test.
+        /// Runs action; each modal dialog it opens gets the next answer. Returns the dialogs'
+        /// captions. A dialog with no answer left is closed and fails the test.
         /// </summary>
-        public static void Answer(Action action, params Action<Form>[] answers)
+        public static List<string> Answer(Action action, params Action<Form>[] answers)
         {
             var pending = new Queue<Action<Form>>(answers);
             var handled = new HashSet<Form>();
-            string unexpected = null;
+            var captions = new List<string>();
+            Exception failure = null;
             using (var timer = new Timer { Interval = 30 })
             {
                 timer.Tick += (s, e) =>
@@ -117,25 +118,51 @@ namespace DbEditor.Tests
                     {
                         if (!f.Modal || !f.Visible || handled.Contains(f)) continue;
                         handled.Add(f);
-                        if (pending.Count > 0) pending.Dequeue()(f);
-                        else { unexpected = f.Text; f.Close(); }
+                        captions.Add(f.Text);
+                        try
+                        {
+                            if (pending.Count == 0) throw new InvalidOperationException("unexpected dialog: " + f.Text);
+                            pending.Dequeue()(f);
+                        }
+                        catch (Exception ex)
+                        {
+                            failure = failure ?? ex;
+                            f.Close();
+                        }
                         return;
                     }
                 };
                 timer.Start();
                 action();
             }
-            Assert.Null(unexpected);
+            if (failure != null) throw failure;
             Assert.Empty(pending);
+            return captions;
         }
 
-        /// <summary>Clicks the dialog's button with this text ("Yes", "No", "Cancel", "OK" in a message box).</summary>
-        public static Action<Form> Click(string text, Action<Form> before = null)
+        /// <summary>Clicks the button with this text ("Yes", "No", "Cancel", "OK" in a message box).</summary>
+        public static Action<Form> Click(string text)
+        {
+            return f => Find<Button>(f, b => b.Text == text).PerformClick();
+        }
+
+        /// <summary>Picks a folder in the folder dialog and presses OK.</summary>
+        public static Action<Form> ChooseFolder(string path)
         {
             return f =>
             {
-                before?.Invoke(f);
-                Find<Button>(f, b => b.Text == text).PerformClick();
+                ((FolderBrowserDialog)Priv.Get<CommonDialog>(f, "owner")).SelectedPath = path;
+                Click("OK")(f);
+            };
+        }
+
+        /// <summary>Types a file name in an open or save dialog and presses its button.</summary>
+        public static Action<Form> ChooseFile(string path, string button)
+        {
+            return f =>
+            {
+                Find<ComboBox>(f, c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+                Click(button)(f);
             };
         }
 
@@ -148,6 +175,47 @@ namespace DbEditor.Tests
                 if (inner != null) return inner;
             }
             return null;
+        }
+    }
+
+    /// <summary>What a user does to a grid: select, type into a cell, press keys.</summary>
+    internal static class GridUser
+    {
+        /// <summary>Presses on the first cell and drags to the second.</summary>
+        public static void Select(DataGridView grid, int row0, int col0, int row1, int col1)
+        {
+            grid.CurrentCell = grid.Rows[row0].Cells[col0];
+            var press = new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0);
+            Priv.Call(grid, "OnCellMouseDown", new DataGridViewCellMouseEventArgs(col0, row0, 0, 0, press));
+            grid.CurrentCell = grid.Rows[row1].Cells[col1];
+            Priv.Call(grid, "OnCellMouseUp", new DataGridViewCellMouseEventArgs(col1, row1, 0, 0, press));
+        }
+
+        public static void Edit(DataGridView grid, int row, int col, string text)
+        {
+            grid.CurrentCell = grid.Rows[row].Cells[col];
+            grid.BeginEdit(true);
+            grid.EditingControl.Text = text;
+            grid.EndEdit();
+        }
+
+        /// <summary>Ctrl+C, Ctrl+V, Ctrl+Z as the grid receives them; other keys as a key press.</summary>
+        public static void Key(Control control, Keys keys)
+        {
+            if ((keys & Keys.Control) != 0)
+                Priv.Call(control, "ProcessCmdKey", new Message(), keys);
+            else
+                Priv.Call(control, "OnKeyDown", new KeyEventArgs(keys));
+        }
+
+        public static void DoubleClick(DataGridView grid, int row, int col)
+        {
+            Priv.Call(grid, "OnCellDoubleClick", new DataGridViewCellEventArgs(col, row));
+        }
+
+        public static string Cell(DataGridView grid, int row, string column)
+        {
+            return (string)grid.Rows[row].Cells[column].Value;
         }
     }
 
