@@ -594,7 +594,6 @@ namespace DbEditor
             }
             Table.Rows.Add(newRow);
             Table.IsModified = true;
-            OnModified();
 
             // 增量添加 - 只添加1行到 grid
             int gridIdx = Grid.Rows.Add();
@@ -609,6 +608,7 @@ namespace DbEditor
             // 将新行滚动到可见区域
             Grid.FirstDisplayedScrollingRowIndex = gridIdx;
             Grid.Rows[gridIdx].Selected = true;
+            OnModified();
         }
 
         public void InsertRowAbove()
@@ -658,7 +658,6 @@ namespace DbEditor
             }
             Table.Rows.Insert(originalInsertPos, newRow);
             Table.IsModified = true;
-            OnModified();
 
             // 增量添加：只在 grid 对应位置插入 1 行，避免 Clear()+重建的白屏闪烁
             int insertAt = above ? gridRow : gridRow + 1;
@@ -707,6 +706,7 @@ namespace DbEditor
             // 恢复滚动位置
             if (savedTopRow >= 0 && savedTopRow < Grid.Rows.Count)
                 Grid.FirstDisplayedScrollingRowIndex = savedTopRow;
+            OnModified();
         }
 
         /// <summary>
@@ -799,8 +799,8 @@ namespace DbEditor
             if (origRow >= 0 && origRow < Table.RowCount)
                 Table.Rows.RemoveAt(origRow);
             Table.IsModified = true;
-            OnModified();
             Refresh();
+            OnModified();
             // 恢复滚动位置
             if (Grid.RowCount > 0)
             {
@@ -844,8 +844,8 @@ namespace DbEditor
                     Table.Rows.RemoveAt(origRow);
             }
             Table.IsModified = true;
-            OnModified();
             Refresh();
+            OnModified();
             // 恢复滚动位置
             if (Grid.RowCount > 0)
             {
@@ -934,8 +934,8 @@ namespace DbEditor
             }
             _undoRows = null;
             Table.IsModified = true;
-            OnModified();
             Refresh();
+            OnModified();
         }
 
         /// <summary>是否可以撤销</summary>
@@ -1491,7 +1491,8 @@ namespace DbEditor
         #region event
 
         /// <summary>
-        /// Raised after each change to Table data, right after IsModified is set.
+        /// Raised after each change to Table data, once IsModified is set and the grid shows the
+        /// change, so handlers can count the grid's rows.
         /// </summary>
         public event EventHandler Modified;
 

@@ -55,12 +55,15 @@ namespace DbEditor.Tests
                 m.InsertRowAbove(1);
                 m.InsertRowBelow(2);
                 Assert.Equal("1,3,2,3,3,4,5", Idx(t));
+                var rows = app.Get<ToolStripStatusLabel>("_rowCountLabel");
+                Assert.Equal("行：7 / 7", rows.Text);
                 Assert.Equal(2, (int)g.Rows[2].Tag);
 
                 GridUser.Select(g, 1, 0, 3, 0);
                 var captions = Dialogs.Answer(app.Tool("删除行").PerformClick, Dialogs.Click("Yes"));
                 Assert.Equal(new[] { "确认删除" }, captions);
                 Assert.Equal("1,3,4,5", Idx(t));
+                Assert.Equal("行：4 / 4", rows.Text);
                 Dialogs.Answer(() => m.DeleteRow(0), Dialogs.Click("No"));
                 Assert.Equal(4, t.RowCount);
 

@@ -175,6 +175,10 @@ namespace DbEditor.Tests
                 GridUser.Edit(app.ItemGrid, 0, 1, "改");
                 Assert.StartsWith(name + " * - ", app.Form.Text);
                 Assert.Equal("版本：2.0（已修改）", status.Text);
+                app.Tool("新增行").PerformClick();
+                Assert.Equal("行：5 / 5", rows.Text);
+                app.Tool("撤销").PerformClick();
+                Assert.Equal("行：4 / 4", rows.Text);
 
                 app.Tab(1);
                 Assert.Equal("行：2 / 2", rows.Text);
