@@ -29,10 +29,10 @@ namespace DbEditor
         /// </summary>
         protected DataGridView Grid { get; private set; }
         /// <summary>
-        /// Null until LoadData is called. Public operations and key handlers return early while it
-        /// is null.
+        /// Null until LoadData is called, and again once MainForm closes the folder. Public
+        /// operations and key handlers return early while it is null.
         /// </summary>
-        public DataTable Table { get; protected set; }
+        public DataTable Table { get; set; }
 
         // 行选中（右键点击行）
         private int _anchorRow = -1;

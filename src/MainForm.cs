@@ -1138,6 +1138,8 @@ namespace DbEditor
             _itemGrid.Rows.Clear(); _itemGrid.Columns.Clear();
             _monsterGrid.Rows.Clear(); _monsterGrid.Columns.Clear();
             _magicGrid.Rows.Clear(); _magicGrid.Columns.Clear();
+            // 关闭后不再保留已打开的表（否则编辑操作作用于空表格，退出时仍提示保存）
+            _itemManager.Table = _monsterManager.Table = _magicManager.Table = null;
             _currentDirectory = null;
             _currentDataDir = null;
             UpdateTitle();

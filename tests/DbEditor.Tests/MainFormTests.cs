@@ -137,7 +137,11 @@ namespace DbEditor.Tests
                 var captions = Dialogs.Answer(close.PerformClick, Dialogs.Click("No"));
                 Assert.Equal(new[] { "提示" }, captions);
                 Assert.Equal(0, app.ItemGrid.Rows.Count);
-                Assert.StartsWith("未打开", app.Form.Text);
+                Assert.StartsWith("未打开 - ", app.Form.Text);
+                Assert.Equal("行：0", app.Get<ToolStripStatusLabel>("_rowCountLabel").Text);
+                app.Tool("新增行").PerformClick();
+                app.Form.Close();
+                Assert.False(app.Form.Visible);
             }
         }
 
