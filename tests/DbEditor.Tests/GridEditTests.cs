@@ -36,7 +36,7 @@ namespace DbEditor.Tests
                 manager.FreezeToColumn(1);
                 Assert.Equal(new[] { true, true, false, false }, grid.Columns.Cast<DataGridViewColumn>().Select(c => c.Frozen));
                 manager.CancelAllFreeze();
-                Assert.False(grid.Columns.Cast<DataGridViewColumn>().Any(c => c.Frozen));
+                Assert.All(grid.Columns.Cast<DataGridViewColumn>(), c => Assert.False(c.Frozen));
             }
         }
 
