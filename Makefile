@@ -2,7 +2,7 @@
 # from stubs/ (see README.md).
 STUB    = stubs/libuser32.so
 WIN32   = env LD_PRELOAD=$(CURDIR)/$(STUB) LD_LIBRARY_PATH=$(CURDIR)/stubs
-NUGET   = $(shell dotnet nuget locals global-packages --list | sed 's/^global-packages: //')
+NUGET   = $(shell dotnet nuget locals global-packages --list | sed -n 's/^global-packages: //p')
 RUNNER  = $(NUGET)/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
 TESTS   = tests/DbEditor.Tests/bin/Release/net48/DbEditor.Tests.dll
 # A display of its own unless one is set
