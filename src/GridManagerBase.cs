@@ -125,6 +125,19 @@ namespace DbEditor
             Grid.EnableHeadersVisualStyles = false;
             Grid.CellPainting += Grid_CellPainting;
 
+            // 表格外观（物品/怪物/技能共用）
+            Grid.AllowUserToResizeColumns = true;
+            Grid.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing;
+            // A fixed height with resizing turned off keeps the three-line headers fully visible.
+            Grid.ColumnHeadersHeight = 126;
+            Grid.RowTemplate.Height = 24;
+            Grid.RowHeadersVisible = false;
+            Grid.SelectionMode = DataGridViewSelectionMode.CellSelect;
+            Grid.MultiSelect = true;
+            Grid.BackgroundColor = Color.White;
+            Grid.BorderStyle = BorderStyle.None;
+            Grid.GridColor = Color.FromArgb(220, 220, 220);
+
             // 冻结列 / 取消冻结（右键表头）
             Grid.ColumnHeaderMouseClick += Grid_ColumnHeaderMouseClick;
         }

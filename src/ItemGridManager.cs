@@ -40,18 +40,7 @@ namespace DbEditor
         {
             EnableDoubleBuffering();
             Grid.AllowUserToOrderColumns = true;
-            Grid.AllowUserToResizeColumns = true;
-            Grid.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing;
-            // A fixed height with resizing turned off keeps the three-line headers fully visible.
-            Grid.ColumnHeadersHeight = 126;
             Grid.ColumnHeadersDefaultCellStyle.WrapMode = DataGridViewTriState.True;
-            Grid.RowTemplate.Height = 24;
-            Grid.RowHeadersVisible = false;
-            Grid.SelectionMode = DataGridViewSelectionMode.CellSelect;
-            Grid.MultiSelect = true;
-            Grid.BackgroundColor = Color.White;
-            Grid.BorderStyle = BorderStyle.None;
-            Grid.GridColor = Color.FromArgb(220, 220, 220);
         }
 
         #endregion

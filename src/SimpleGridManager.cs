@@ -1,4 +1,3 @@
-using System.Drawing;
 using System.Windows.Forms;
 
 namespace DbEditor
@@ -22,17 +21,6 @@ namespace DbEditor
         /// </summary>
         public SimpleGridManager(DataGridView grid, DbType dbType) : base(grid)
         {
-            Grid.AllowUserToResizeColumns = true;
-            Grid.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing;
-            // Same fixed header height as the item grid, so the three header lines stay visible.
-            Grid.ColumnHeadersHeight = 126;
-            Grid.RowTemplate.Height = 24;
-            Grid.RowHeadersVisible = false;
-            Grid.SelectionMode = DataGridViewSelectionMode.CellSelect;
-            Grid.MultiSelect = true;
-            Grid.BackgroundColor = Color.White;
-            Grid.BorderStyle = BorderStyle.None;
-            Grid.GridColor = Color.FromArgb(220, 220, 220);
         }
 
         #endregion
