@@ -198,6 +198,8 @@ namespace DbEditor.Tests
     {
         private static readonly string DataFile = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "DbEditor", "quickdirs.dat");
+        private static readonly string DataDir = Path.GetDirectoryName(DataFile);
+        private readonly bool _dirExisted = Directory.Exists(DataDir);
         private readonly string _saved;
 
         public QuickDirTests()
@@ -205,9 +207,11 @@ namespace DbEditor.Tests
             _saved = File.Exists(DataFile) ? File.ReadAllText(DataFile) : null;
         }
 
+        // A machine where the program never ran has no folder: take it away again
         public void Dispose()
         {
-            if (_saved != null) File.WriteAllText(DataFile, _saved);
+            if (!_dirExisted) { if (Directory.Exists(DataDir)) Directory.Delete(DataDir, true); }
+            else if (_saved != null) File.WriteAllText(DataFile, _saved);
             else File.Delete(DataFile);
         }
 
@@ -242,6 +246,7 @@ namespace DbEditor.Tests
         public void DoubleClickedFolderOpensInTheMainWindow()
         {
             string root = TestData.Server();
+            Directory.CreateDirectory(DataDir);
             File.WriteAllLines(DataFile, new[] { root });
             using (var app = new App())
             {
