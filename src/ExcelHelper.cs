@@ -134,9 +134,9 @@ namespace DbEditor
                     // Empty values get no cell, so they read back as blank on the next load.
                     if (string.IsNullOrEmpty(val)) continue;
                     ICell cell = row.CreateCell(c);
-                    // Anything that parses as a number is stored numerically, so text such as
-                    // "007" comes back as "7" after reload.
-                    if (double.TryParse(val, out double num))
+                    // Only text that reads back unchanged is stored numerically; "007" or a long
+                    // digit string stays text, so no leading zero or digit is lost.
+                    if (double.TryParse(val, out double num) && num.ToString() == val)
                     {
                         cell.SetCellValue(num);
                     }

@@ -14,6 +14,7 @@ namespace DbEditor.Tests
             DataTable table = TestData.Items(path);
             table.Rows.Insert(1, new DataRow());
             table.Rows[0][5] = "007";
+            table.Rows[0][10] = "12345678901234567890";
             ExcelHelper.WriteXls(table);
 
             DataTable read = ExcelHelper.ReadXls(path, DbType.Item);
@@ -22,7 +23,10 @@ namespace DbEditor.Tests
             Assert.Equal(TestData.ItemFields, read.FieldNames);
             Assert.Equal("名Attribute", read.ChineseNames[7]);
             Assert.Equal(4, read.RowCount);
-            Assert.Equal("7", read.Rows[0][5]);
+            Assert.Equal("007", read.Rows[0][5]);
+            Assert.Equal("12345678901234567890", read.Rows[0][10]);
+            using (var file = File.OpenRead(path))
+                Assert.Equal(NPOI.SS.UserModel.CellType.Numeric, new HSSFWorkbook(file).GetSheetAt(0).GetRow(5).GetCell(5).CellType);
             Assert.Equal("屠龙", read.Rows[2][1]);
             Assert.Equal(table.Rows[3][7], read.Rows[2][7]);
             Assert.Equal("20#10", read.Rows[0][11]);
