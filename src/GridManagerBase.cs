@@ -45,6 +45,9 @@ namespace DbEditor
         // 跟踪鼠标按下状态，区分程序性 CurrentCell 变更 vs 用户拖拽
         private bool _mouseDown = false;
 
+        // 上一次弹出的右键菜单，弹出下一个前释放
+        private ContextMenuStrip _contextMenu;
+
         // 撤销数据
         private List<List<string>> _undoRows;
         /// <summary>
@@ -217,9 +220,10 @@ namespace DbEditor
         {
             if (e.Button == MouseButtons.Right && e.ColumnIndex >= 0)
             {
-                // A new menu is built on each right click on a column header. The lambdas capture
-                // e.ColumnIndex from this click.
-                var menu = new ContextMenuStrip();
+                // A new menu is built on each right click on a column header, and the previous one
+                // is disposed. The lambdas capture e.ColumnIndex from this click.
+                _contextMenu?.Dispose();
+                var menu = _contextMenu = new ContextMenuStrip();
                 var miFreeze = new ToolStripMenuItem("冻结到该列（左边固定）");
                 miFreeze.Click += (s, ev) => FreezeToColumn(e.ColumnIndex);
                 menu.Items.Add(miFreeze);
@@ -450,12 +454,14 @@ namespace DbEditor
 
         /// <summary>
         /// Rebuilds the whole grid from Table. Row, column and delete operations use this after
-        /// they change Table.Rows.
+        /// they change Table.Rows; the undo snapshot they took stays, since the table is the same.
         /// </summary>
         public void Refresh()
         {
             if (Table == null) return;
+            var undoRows = _undoRows;
             LoadData(Table);
+            _undoRows = undoRows;
         }
 
         #endregion
@@ -504,7 +510,8 @@ namespace DbEditor
         /// </summary>
         protected virtual void ShowCellContextMenu(int rowIndex, int colIndex)
         {
-            var menu = new ContextMenuStrip();
+            _contextMenu?.Dispose();
+            var menu = _contextMenu = new ContextMenuStrip();
 
             // 获取当前行的 Idx 值用于显示
             string idxStr = GetRowIdx(rowIndex);
@@ -693,9 +700,10 @@ namespace DbEditor
             var newGridRow = Grid.Rows[insertAt];
             newGridRow.Tag = originalInsertPos;
 
-            // 后续行的 Tag 原始行号 >= originalInsertPos 的全部后移
-            for (int i = insertAt + 1; i < Grid.Rows.Count; i++)
+            // 其余行的 Tag 原始行号 >= originalInsertPos 的全部后移（grid 顺序可与 Table 不同）
+            for (int i = 0; i < Grid.Rows.Count; i++)
             {
+                if (i == insertAt) continue;
                 int origBefore = GetOrigRow(i);
                 if (origBefore >= originalInsertPos)
                     Grid.Rows[i].Tag = origBefore + 1;
@@ -1319,7 +1327,8 @@ namespace DbEditor
             }
 
             // Win32 方式失败 → 降级方案
-            try { Clipboard.SetDataObject(text, false); } catch { }
+            try { Clipboard.SetDataObject(text, false); }
+            catch (Exception ex) { MessageBox.Show("复制到剪贴板失败：" + ex.Message, "错误", MessageBoxButtons.OK, MessageBoxIcon.Error); }
             // DEBUG: 记录 Win32 方式失败
             try
             {

@@ -26,6 +26,7 @@ namespace DbEditor
         private Dictionary<int, string> _cachedAttrs;
         private int _attrColIndex = -1;
         private int _cachedAttrRow = -1;
+        private string _cachedAttrText;
         private int _stdModeColIndex = -1;
         private int _articleColIndex = -1;
         private int _nameColIndex = -1;
@@ -595,12 +596,14 @@ namespace DbEditor
                     if (_attrColIndex >= 0)
                     {
                         // Copying a block walks many attribute columns of the same row, so the
-                        // row's Attribute string is parsed once and reused until the row changes
-                        // or an edit invalidates it.
-                        if (origRow != _cachedAttrRow)
+                        // row's Attribute string is parsed once and reused until the row or its
+                        // Attribute string changes (an edit, undo, paste or another table).
+                        string attrText = Table.Rows[origRow][_attrColIndex];
+                        if (origRow != _cachedAttrRow || attrText != _cachedAttrText)
                         {
                             _cachedAttrRow = origRow;
-                            _cachedAttrs = MappingConfig.ParseAttribute(Table.Rows[origRow][_attrColIndex]);
+                            _cachedAttrText = attrText;
+                            _cachedAttrs = MappingConfig.ParseAttribute(attrText);
                         }
                         if (_cachedAttrs.ContainsKey(info.AttrId))
                             return _cachedAttrs[info.AttrId];

@@ -76,6 +76,10 @@ namespace DbEditor.Tests
                 Dialogs.Answer(app.Menu("编辑(&E)", "IDX重排(&R)").PerformClick, Dialogs.Click("Yes"));
                 Assert.Equal("1,2,3,4", Idx(t));
                 Assert.True(t.IsModified);
+                Dialogs.Answer(() => m.DeleteRow(0), Dialogs.Click("Yes"));
+                GridUser.Key(g, Keys.Control | Keys.Z);
+                Assert.Equal("1,2,3,4", Idx(t));
+                Assert.Equal(4, g.Rows.Count);
             }
         }
 
@@ -94,6 +98,13 @@ namespace DbEditor.Tests
                 g.CurrentCell = g.Rows[0].Cells[hp];
                 GridUser.Key(g, Keys.Control | Keys.V);
                 Assert.Equal("3#3#5|3#4#40", t.Rows[0][7]);
+                GridUser.Key(g, Keys.Control | Keys.C);
+                GridUser.Key(g, Keys.Control | Keys.Z);
+                g.CurrentCell = g.Rows[0].Cells[hp];
+                GridUser.Key(g, Keys.Control | Keys.C);
+                g.CurrentCell = g.Rows[1].Cells[hp];
+                GridUser.Key(g, Keys.Control | Keys.V);
+                Assert.Equal("", t.Rows[1][7]);
 
                 g.CurrentCell = g.Rows[3].Cells[name];
                 app.Menu("编辑(&E)", "复制(&C)").PerformClick();
