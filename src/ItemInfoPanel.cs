@@ -8,6 +8,8 @@ namespace DbEditor
     public class ItemInfoPanel
     {
         private readonly Panel _host;
+        // The labels keep using this font after RenderLines returns, so it lives as long as the panel.
+        private readonly Font _lblFont = new Font("微软雅黑", 8.5f);
         private const int LineHeight = 16;
         private const int LineSpacing = 4;
         private const int MarginLeft = 6;
@@ -397,7 +399,7 @@ namespace DbEditor
         /// <summary>清空面板</summary>
         public void Clear()
         {
-            _host.Controls.Clear();
+            while (_host.Controls.Count > 0) _host.Controls[0].Dispose();
             ContentHeight = 0;
         }
 
@@ -447,20 +449,19 @@ namespace DbEditor
             // Layout is suspended while labels are added so the host lays out once when they are
             // all in place.
             _host.SuspendLayout();
-            _host.Controls.Clear();
+            // The old labels are disposed, not only removed, so their window handles are freed.
+            while (_host.Controls.Count > 0) _host.Controls[0].Dispose();
 
             // Lines start 2 pixels down and each one adds LineHeight + LineSpacing = 20, so three
             // lines give ContentHeight 2 + 3 × 20 = 62. That value includes one trailing gap.
             int y = 2;
-            // The labels keep using this font after RenderLines returns, so it is not disposed here.
-            var lblFont = new Font("微软雅黑", 8.5f);
             {
                 foreach (var kv in lines)
                 {
                     var lbl = new Label
                     {
                         Text = kv.Key + "：" + kv.Value,
-                        Font = lblFont,
+                        Font = _lblFont,
                         AutoSize = true,
                         Location = new Point(MarginLeft, y),
                         ForeColor = Color.FromArgb(60, 60, 60)

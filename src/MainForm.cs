@@ -820,6 +820,8 @@ namespace DbEditor
                 MessageBox.Show(this, "该目录下没有找到数据库文件", "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
+            // 已打开的表有未保存的修改时先询问，取消则保留原表
+            if (!CheckCanClose("有未保存的修改，是否先保存再打开？")) return;
 
             try
             {
@@ -844,11 +846,14 @@ namespace DbEditor
                     dt = ExcelHelper.ReadXls(monsterPath, DbType.Monster);
                     _monsterManager.LoadData(dt);
                 }
+                // 新目录没有的表不再沿用上一个目录的
+                else { _monsterGrid.Rows.Clear(); _monsterGrid.Columns.Clear(); _monsterManager.Table = null; }
                 if (File.Exists(magicPath))
                 {
                     dt = ExcelHelper.ReadXls(magicPath, DbType.Magic);
                     _magicManager.LoadData(dt);
                 }
+                else { _magicGrid.Rows.Clear(); _magicGrid.Columns.Clear(); _magicManager.Table = null; }
 
                 _currentDirectory = dirPath;
                 _currentDataDir = dataDir;
@@ -1150,7 +1155,7 @@ namespace DbEditor
         // 关闭窗口前检查
         // ============================================================
 
-        private bool CheckCanClose()
+        private bool CheckCanClose(string question = "有未保存的修改，是否保存后退出？")
         {
             bool hasData = false;
             if (_itemManager.Table != null && _itemManager.Table.IsModified) hasData = true;
@@ -1159,14 +1164,22 @@ namespace DbEditor
 
             if (hasData)
             {
-                DialogResult dr = MessageBox.Show(this, "有未保存的修改，是否保存后退出？", "提示",
+                DialogResult dr = MessageBox.Show(this, question, "提示",
                     MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
                 if (dr == DialogResult.Cancel) return false;
-                // SaveFile writes only the current tab's table. Closing still proceeds after it
-                // returns.
+                // SaveFile writes only the current tab's table, so each modified table's tab is
+                // selected in turn. A table still modified afterwards (failed or cancelled save)
+                // stops the close.
                 if (dr == DialogResult.Yes)
                 {
-                    SaveFile();
+                    GridManagerBase[] managers = { _itemManager, _monsterManager, _magicManager };
+                    for (int i = 0; i < managers.Length; i++)
+                    {
+                        if (managers[i].Table == null || !managers[i].Table.IsModified) continue;
+                        _tabControl.SelectedIndex = i;
+                        SaveFile();
+                        if (managers[i].Table.IsModified) return false;
+                    }
                 }
             }
             return true;
@@ -1261,15 +1274,15 @@ namespace DbEditor
             _isLoading = true;
             foreach (CheckBox chk in _categoryCheckboxes)
                 chk.Checked = !chk.Checked;
-            _isLoading = false;
 
-            // 更新全选复选框状态
+            // 更新全选复选框状态（仍在 _isLoading 下，免得全选的处理把反选结果改掉）
             bool allChecked = true;
             foreach (CheckBox chk in _categoryCheckboxes)
             {
                 if (!chk.Checked) { allChecked = false; break; }
             }
             _chkSelectAll.Checked = allChecked;
+            _isLoading = false;
             ApplyFilter();
         }
 

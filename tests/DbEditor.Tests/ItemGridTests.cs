@@ -114,8 +114,10 @@ namespace DbEditor.Tests
 
                 Assert.Equal(new[] { "物品编号：1", "物品名称：金创药(小量)", "物品类型：药品", "恢复类型：缓慢恢复",
                     "恢复生命：20", "恢复蓝量：10", "出售价格：5" }, show(0));
+                Control shown = panel.Controls[0];
                 Assert.Equal(new[] { "物品编号：2", "物品名称：回城卷", "物品类型：自定义计次物品", "触发脚本：[@QFunction5]",
                     "可用次数：5", "出售价格：100" }, show(1));
+                Assert.True(shown.IsDisposed);
                 Assert.Equal(new[] { "物品编号：3", "物品名称：屠龙", "物品类型：武器", "准确：2", "敏捷：3", "幸运：1",
                     "攻　　击：5-40", "暴击几率：5", "佩戴条件：需要等级 34", "出售价格：100000" }, show(2));
                 Assert.Equal(2 + 10 * 20 + 30, app.Get<GroupBox>("_itemInfoGroup").Height);
@@ -163,6 +165,9 @@ namespace DbEditor.Tests
                 app.Get<CheckBox>("_chkSelectAll").Checked = true;
                 Assert.Equal(new[] { 0, 1, 2, 3 }, visible());
                 Assert.True(boxes.All(c => c.Checked));
+                boxes.Single(c => c.Text == "武器").Checked = false;
+                Dialogs.Find<Button>(app.Get<GroupBox>("_catGroup"), b => b.Text == "反选").PerformClick();
+                Assert.Equal(new[] { 2 }, visible());
             }
         }
     }

@@ -77,6 +77,11 @@ namespace DbEditor.Tests
                 Assert.Equal(2, app.Get<DataGridView>("_monsterGrid").Rows.Count);
                 Assert.Equal(2, app.Get<DataGridView>("_magicGrid").Rows.Count);
                 Assert.Equal(TestData.DataDir(root), app.Get<string>("_currentDataDir"));
+
+                GridUser.Edit(app.ItemGrid, 0, 1, "改");
+                Dialogs.Answer(() => app.Open(TestData.Server()), Dialogs.Click("Cancel"));
+                Assert.Equal("改", app.Items.Table.Rows[0][1]);
+                Assert.Equal(TestData.DataDir(root), app.Get<string>("_currentDataDir"));
             }
         }
 
@@ -153,12 +158,23 @@ namespace DbEditor.Tests
             {
                 app.Open(root);
                 GridUser.Edit(app.ItemGrid, 1, 1, "回城神卷");
+                app.Tab(1);
+                GridUser.Edit(app.Get<DataGridView>("_monsterGrid"), 0, 1, "骷髅王");
+                var exit = app.Menu("文件(&F)", "退出(&X)");
+                string data = TestData.DataDir(root);
+                Directory.Move(data, data + ".moved");
 
-                Dialogs.Answer(app.Menu("文件(&F)", "退出(&X)").PerformClick, Dialogs.Click("Yes"));
+                var captions = Dialogs.Answer(exit.PerformClick, Dialogs.Click("Yes"), Dialogs.Click("OK"));
+                Assert.Equal(new[] { "提示", "错误" }, captions);
+                Assert.True(app.Form.Visible);
+
+                Directory.Move(data + ".moved", data);
+                Dialogs.Answer(exit.PerformClick, Dialogs.Click("Yes"));
 
                 Assert.False(app.Form.Visible);
-                var saved = ExcelHelper.ReadXls(Path.Combine(TestData.DataDir(root), "cfg_item.xls"), DbType.Item);
+                var saved = ExcelHelper.ReadXls(Path.Combine(data, "cfg_item.xls"), DbType.Item);
                 Assert.Equal("回城神卷", saved.Rows[1][1]);
+                Assert.Equal("骷髅王", ExcelHelper.ReadXls(Path.Combine(data, "cfg_monster.xls"), DbType.Monster).Rows[0][1]);
             }
         }
 
