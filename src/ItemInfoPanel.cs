@@ -399,6 +399,7 @@ namespace DbEditor
         /// <summary>清空面板</summary>
         public void Clear()
         {
+            // The old labels are disposed, not only removed, so their window handles are freed.
             while (_host.Controls.Count > 0) _host.Controls[0].Dispose();
             ContentHeight = 0;
         }
@@ -449,8 +450,7 @@ namespace DbEditor
             // Layout is suspended while labels are added so the host lays out once when they are
             // all in place.
             _host.SuspendLayout();
-            // The old labels are disposed, not only removed, so their window handles are freed.
-            while (_host.Controls.Count > 0) _host.Controls[0].Dispose();
+            Clear();
 
             // Lines start 2 pixels down and each one adds LineHeight + LineSpacing = 20, so three
             // lines give ContentHeight 2 + 3 × 20 = 62. That value includes one trailing gap.
