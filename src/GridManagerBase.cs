@@ -622,7 +622,7 @@ namespace DbEditor
             gridRow.Tag = Table.RowCount - 1;
             FillGridRow(gridIdx, Table.RowCount - 1);
 
-            // ✅ 更新行号
+            // 更新行号
             SetRowHeadersNumber();
 
             // 将新行滚动到可见区域
@@ -998,7 +998,7 @@ namespace DbEditor
         {
             if (Table == null) return;
 
-            var __sw = System.Diagnostics.Stopwatch.StartNew();
+            var sw = System.Diagnostics.Stopwatch.StartNew();
 
             int minRow, maxRow, minCol, maxCol;
             if (!GetSelectionRange(out minRow, out maxRow, out minCol, out maxCol)) return;
@@ -1006,7 +1006,7 @@ namespace DbEditor
             int rowCount = maxRow - minRow + 1;
             int colCount = maxCol - minCol + 1;
 
-            long __tGetRange = __sw.ElapsedMilliseconds;
+            long tGetRange = sw.ElapsedMilliseconds;
 
             // 选区超过 5 万格时弹窗确认
             if (rowCount * colCount > 50000)
@@ -1043,22 +1043,22 @@ namespace DbEditor
                 sb.AppendLine();
             }
 
-            long __tCollectData = __sw.ElapsedMilliseconds;
+            long tCollectData = sw.ElapsedMilliseconds;
 
             // 以 Unicode 文本写入剪贴板
             Clipboard_SetText(sb.ToString());
 
-            long __tClipboard = __sw.ElapsedMilliseconds;
-            __sw.Stop();
+            long tClipboard = sw.ElapsedMilliseconds;
+            sw.Stop();
 
             // DEBUG 日志
             try
             {
                 string logPath = System.IO.Path.Combine(
                     System.IO.Path.GetTempPath(), "dbeditor_copy_debug.log");
-                int selCount2 = 0;
-                try { selCount2 = Grid.SelectedCells.Count; } catch { }
-                string logLine = $"[{DateTime.Now:HH:mm:ss.fff}] range={rowCount}x{colCount}, override={(_copyOverrideRow>=0?"YES":"no")}, anchor=({_anchorRow},{_anchorCol}), curCell=({Grid.CurrentCell?.RowIndex??-1},{Grid.CurrentCell?.ColumnIndex??-1}), gridRows={Grid.RowCount}, selCells={selCount2}, getRange={__tGetRange}ms, collectData={__tCollectData - __tGetRange}ms, clipboard={__tClipboard - __tCollectData}ms, total={__tClipboard}ms, textLen={sb.Length}\r\n";
+                int selCount = 0;
+                try { selCount = Grid.SelectedCells.Count; } catch { }
+                string logLine = $"[{DateTime.Now:HH:mm:ss.fff}] range={rowCount}x{colCount}, override={(_copyOverrideRow>=0?"YES":"no")}, anchor=({_anchorRow},{_anchorCol}), curCell=({Grid.CurrentCell?.RowIndex??-1},{Grid.CurrentCell?.ColumnIndex??-1}), gridRows={Grid.RowCount}, selCells={selCount}, getRange={tGetRange}ms, collectData={tCollectData - tGetRange}ms, clipboard={tClipboard - tCollectData}ms, total={tClipboard}ms, textLen={sb.Length}\r\n";
                 System.IO.File.AppendAllText(logPath, logLine);
             }
             catch { }
@@ -1255,7 +1255,7 @@ namespace DbEditor
             Table.IsModified = true;
             OnModified();
 
-            // ✅ 更新行号
+            // 更新行号
             SetRowHeadersNumber();
 
             // 将第一条新行滚动到可见区域
