@@ -336,13 +336,13 @@ namespace DbEditor
 
             if (table == null || origRowIndex < 0 || origRowIndex >= table.RowCount) return;
 
-            int primary = 0;
-            // A missing or non-numeric StdMode leaves primary at 0, so the row is classed by
+            int stdMode = 0;
+            // A missing or non-numeric StdMode leaves stdMode at 0, so the row is classed by
             // whatever MappingConfig maps 0 to.
             string stdRaw = GetField(table, origRowIndex, "StdMode");
-            int.TryParse(stdRaw, out primary);
+            int.TryParse(stdRaw, out stdMode);
 
-            string category = MappingConfig.GetCategoryName(primary);
+            string category = MappingConfig.GetCategoryName(stdMode);
 
             List<InfoRule> rules;
             // Lookup order matters: an exact rule list wins first, then the listed non-equipment
@@ -427,11 +427,11 @@ namespace DbEditor
                     // with only slot 4 = "12" it reads "12". The -1 default of AttrIdHigh is never
                     // a key the shown code adds, so it reads as empty.
                     string hi = attrs.ContainsKey(rule.AttrIdHigh) ? attrs[rule.AttrIdHigh] : "";
-                    bool aEmpty = IsEmptyValue(lo);
-                    bool bEmpty = IsEmptyValue(hi);
-                    if (aEmpty && bEmpty) return "";
-                    if (!aEmpty && !bEmpty) return lo + "-" + hi;
-                    return aEmpty ? hi : lo;
+                    bool loEmpty = IsEmptyValue(lo);
+                    bool hiEmpty = IsEmptyValue(hi);
+                    if (loEmpty && hiEmpty) return "";
+                    if (!loEmpty && !hiEmpty) return lo + "-" + hi;
+                    return loEmpty ? hi : lo;
 
                 case RuleType.Category:
                     return category;
@@ -455,20 +455,18 @@ namespace DbEditor
             // Lines start 2 pixels down and each one adds LineHeight + LineSpacing = 20, so three
             // lines give ContentHeight 2 + 3 × 20 = 62. That value includes one trailing gap.
             int y = 2;
+            foreach (var kv in lines)
             {
-                foreach (var kv in lines)
+                var lbl = new Label
                 {
-                    var lbl = new Label
-                    {
-                        Text = kv.Key + "：" + kv.Value,
-                        Font = _lblFont,
-                        AutoSize = true,
-                        Location = new Point(MarginLeft, y),
-                        ForeColor = Color.FromArgb(60, 60, 60)
-                    };
-                    _host.Controls.Add(lbl);
-                    y += LineHeight + LineSpacing;
-                }
+                    Text = kv.Key + "：" + kv.Value,
+                    Font = _lblFont,
+                    AutoSize = true,
+                    Location = new Point(MarginLeft, y),
+                    ForeColor = Color.FromArgb(60, 60, 60)
+                };
+                _host.Controls.Add(lbl);
+                y += LineHeight + LineSpacing;
             }
 
             // Callers read ContentHeight after UpdateInfo to size the host; it is 0 when nothing
